@@ -142,6 +142,10 @@ public class Game : MonoBehaviour {
         }
     }
 
+    void Start() {
+        FirstStart();
+    }
+
     void Update() {
         if (!Global.m_gamePause && Input.GetKeyDown(KeyCode.Escape)) {
             Global.m_gamePause = true;
@@ -361,8 +365,9 @@ public class Game : MonoBehaviour {
         if (curNitro > 100f) {
             curNitro = 100;
         } else if (curNitro < 0f) {
-            curNitro = 100;
+            curNitro = 0;
         }
+        GameUI.Instance.updateNitroBarValue(curNitro);
     }
 
     public void updateSpeedUpState(bool speedUp) {
