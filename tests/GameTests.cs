@@ -259,4 +259,173 @@ public class GameTests : IDisposable {
         Assert.Empty(GameScene.Instance.list_items);
         Assert.Equal(0, ui.gold);
     }
+
+    // Traffic, crashes, game over and revival, the police car.
+
+    [Fact]
+    public void TrafficComesAheadInLanesAndGoesBehind() {
+        Race();
+        Frames(10 - Time.frameCount % 10 + 1);
+        float[] z = Car.activeCars.Select(c => c.transform.position.z).ToArray();
+        Assert.Equal(20, z.Length);
+        Assert.True(z[0] >= MyCar.position.z + 140);
+        Assert.All(z.Skip(1).Zip(z), pair => Assert.Equal(Global.NEW_PLAYER_NPC_CAR_SPACE, pair.First - pair.Second, 3));
+        Assert.All(Car.activeCars, c => Assert.Contains(c.transform.position.x, GameScene.LANES));
+        Global.m_distance = 30000;
+        Frames(10);
+        Assert.Equal(40, Global.maxNpcCarNum);
+        Assert.Equal(40, Car.activeCars.Count);
+        Frames(30 * 30);
+        Assert.All(Car.activeCars, c => Assert.True(c.transform.position.z >= game.transform.position.z - 30));
+    }
+
+    [Fact]
+    public void OvertakingScoresTenOnce() {
+        Race();
+        PlaceCar(2, 1);
+        float score = Global.m_score;
+        Frames(5);
+        Assert.Equal(1, Logged("notification 1 passcar"));
+        Assert.True(ui.addScoreTxt.activeSelf);
+        Assert.Equal(2, ui.addScoreTxt.transform.localPosition.x);
+        Assert.True(Global.m_score >= score + 10);
+        Frames(20);
+        Assert.Equal(1, Logged("notification 1 passcar"));
+        Assert.False(ui.addScoreTxt.activeSelf);
+    }
+
+    [Fact]
+    public void CrashCostsALifeThenTheCarDrivesInAgain() {
+        Race();
+        PlaceCar(0, 4);
+        RunUntil(Game.ST_AFTER_COLLIDE, 5);
+        Assert.Equal(1, Logged("notification 1 collision"));
+        Assert.Equal(2, ui.life);
+        Assert.True(ui.dieEffect.activeSelf);
+        Assert.False(LocalDB.newPlayerFirstEnter);
+        Assert.Equal(Global.NORMAL_GENERATE_ITEM_RATE, Global.GENERATE_ITEM_RATE);
+        Assert.Equal(Global.NORMAL_NPC_CAR_SPACE, Global.NPC_CAR_SPACE);
+        RunUntil(Game.ST_RESET, 5);
+        float z = MyCar.position.z;
+        RunUntil(Game.ST_START, 60);
+        Assert.Equal(z, MyCar.position.z);
+        Assert.True(game.transform.position.z >= z);
+        Assert.False(ui.dieEffect.activeSelf);
+        RunUntil(Game.ST_RUN, 60);
+        Assert.All(Car.activeCars, c => Assert.True(c.transform.position.z > z + 100));
+    }
+
+    [Fact]
+    public void GameOverThenRevivalAdResumeAndRestart() {
+        Race();
+        game.carLife = 1;
+        PlaceItem(Item.KILL, 0, 2);
+        RunUntil(Game.ST_OVER, 10);
+        Assert.Equal(1, Logged("notification 19"));
+        game.Revival();
+        Assert.Equal(3, ui.life);
+        RunUntil(Game.ST_RUN, 60);
+        game.carLife = 1;
+        PlaceItem(Item.KILL, 0, 2);
+        RunUntil(Game.ST_OVER, 10);
+        game.WatchAdResume();
+        Assert.Equal(1, ui.life);
+        Assert.Equal(Game.ST_COUNTDOWN, game.state);
+        RunUntil(Game.ST_RUN, 120);
+        Assert.Equal(2, Logged("notification 4"));
+        game.WatchAdEnd();
+        Assert.False(game.isWatchAdResume);
+        Assert.Equal(Game.ST_START, game.state);
+        Transform old = MyCar;
+        game.RestartGame();
+        Assert.True(old == null);
+        Assert.Equal(0, MyCar.position.z);
+        Assert.Equal(0, Global.m_score + Global.m_distance + ui.time);
+        Assert.Equal(3, ui.life);
+        Assert.Equal(Game.ST_COUNTDOWN, game.state);
+    }
+
+    [Fact]
+    public void PoliceChasesWithItsSiren() {
+        Race();
+        Frames(10 - Time.frameCount % 10 + 1);
+        AudioSource siren = game.policeCar.GetComponent<AudioSource>();
+        Assert.True(siren.isPlaying && !siren.mute);
+        Assert.Equal(5 + 1.2f, MyCar.position.z - game.policeCar.position.z, 2);
+        game.SoundOff = true;
+        Assert.True(siren.mute);
+        game.SoundOff = false;
+        Assert.False(siren.mute);
+    }
+
+    // The HUD, speed-ups and nitro.
+
+    [Fact]
+    public void HudShowsTheRaceAndScoreGrowsWithTheMultiplier() {
+        Race();
+        Frames(60);
+        Assert.InRange(ui.time, 1960, 2040);
+        Assert.True(ui.score > 0);
+        Assert.Equal((int)Global.m_score, ui.score);
+        game.updateSpeedUpState(true);
+        Frames(90);
+        Assert.Equal(100, ui.speed);
+        Assert.Equal(4, ui.scoreTimes);
+        float score = Global.m_score;
+        Frames(5);
+        Assert.Equal(score + 4 * 100 / 30f, Global.m_score, 2);
+    }
+
+    [Fact]
+    public void SpeedRisesEveryTwentySecondsFiveTimes() {
+        Race();
+        while (ui.time < 20000) {
+            Engine.Frame();
+        }
+        Frames(1);
+        Assert.Equal(65, game.baseCarSpeed.z);
+        Assert.Equal(105, Game.maxSpeed);
+        Assert.True(ui.speedUpSprite.activeSelf);
+        Frames(30);
+        Assert.Equal(65, game.baseCarSpeed.z);
+        Frames(20);
+        Assert.False(ui.speedUpSprite.activeSelf);
+        while (ui.time < 121000) {
+            Engine.Frame();
+        }
+        Assert.Equal(85, game.baseCarSpeed.z);
+        Assert.InRange(Game.moveSpeed.z, 84, 86);
+    }
+
+    [Fact]
+    public void NitroBoostsUntilTheBarIsEmptyThenRefills() {
+        Engine.Frame();
+        GameObject nos = MyCar.Find("Gas").Find("Nos").gameObject;
+        GameObject exhaust = MyCar.Find("Gas").Find("ExhaustFire").gameObject;
+        game.updateSpeedUpState(true);
+        Assert.False(nos.activeSelf);
+        RunUntil(Game.ST_RUN);
+        game.updateSpeedUpState(true);
+        Assert.True(nos.activeSelf && !exhaust.activeSelf);
+        Assert.Equal(1, Logged("notification 3 run"));
+        Frames(90);
+        Assert.Equal(100, Game.moveSpeed.z);
+        Assert.Equal(8, MyCar.position.z - game.transform.position.z, 1);
+        Assert.True(game.GetComponent<Camera>().fieldOfView > 74);
+        Assert.Equal(100 - 7 * 3f, ui.nitroValue, 0);
+        Frames(12 * 30);
+        Assert.Equal(0, ui.nitroValue);
+        game.updateSpeedUpState(false);
+        Assert.True(exhaust.activeSelf && !nos.activeSelf);
+        Assert.Equal(1, Logged("notification 2 run"));
+        Frames(90);
+        Assert.Equal(60, Game.moveSpeed.z);
+        Assert.False(ui.nitroUsable);
+        Frames(15);
+        Assert.True(ui.nitroUsable);
+        PlaceItem(Item.KILL, 0, 2);
+        Frames(1);
+        game.updateSpeedUpState(true);
+        Assert.False(nos.activeSelf);
+    }
 }
