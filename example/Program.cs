@@ -7,6 +7,8 @@ using UnityEngine;
 // The host's part: lays out the placeholder scene, then runs frames from the commands on standard input
 // and prints a line of what the game shows after each.
 Game game = ExampleScene.Build(args.Length > 0 ? int.Parse(args[0]) : Environment.TickCount);
+Engine.Frame();
+Console.WriteLine(Show());
 string line;
 while ((line = Console.ReadLine()) != null) {
     string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -66,5 +68,5 @@ string Show() {
     string shown = string.Join(" ", typeof(GameUI).GetFields().Where(f => f.DeclaringType == typeof(GameUI) && f.FieldType == typeof(GameObject))
         .Select(f => (GameObject)f.GetValue(ui)).Where(e => e.activeSelf).Select(e => e.name));
     Vector3 car = game.mycarTrans == null ? Vector3.zero : game.mycarTrans.position;
-    return FormattableString.Invariant($"frame {Time.frameCount} {state} x {car.x:F2} z {car.z:F1} speed {Game.moveSpeed.z:F1} | score {ui.score} time {ui.time} speed {ui.speed:F0} x{ui.scoreTimes} life {ui.life} gold {ui.gold} nitro {ui.nitroValue:F0}{(ui.nitroUsable ? "" : " (empty)")} count {ui.countdownNum} [{shown}] | cars {Car.activeCars.Count} items {GameScene.Instance.list_items.Count} police z {game.policeCar.position.z:F1}");
+    return FormattableString.Invariant($"frame {Time.frameCount} {state} x {car.x:F2} z {car.z:F1} speed {Game.moveSpeed.z:F1} | score {ui.score} time {ui.time} speed {ui.speed:F0} x{ui.scoreTimes} life {ui.life} gold {ui.gold} nitro {ui.nitroValue:F0}{(ui.nitroUsable ? "" : " (empty)")} count {ui.countdownNum} [{shown}] | cars {Car.activeCars.Count} items {GameScene.Instance.list_items.Count} police z {game.policeCar.position.z:F1}{(game.police.soundOff ? " muted" : "")}");
 }
