@@ -307,6 +307,11 @@ namespace UnityEngine {
             before.Clear();
             before.UnionWith(held);
         }
+        internal static void Clear() {
+            held.Clear();
+            before.Clear();
+            acceleration = mousePosition = Vector3.zero;
+        }
     }
 
     public static class Application {
@@ -471,11 +476,7 @@ namespace UnityEngine {
             }
             invokes.Clear();
             PlayerPrefs.ints.Clear();
-            Input.acceleration = Input.mousePosition = Vector3.zero;
-            Input.SetKey(KeyCode.A, false);
-            Input.SetKey(KeyCode.D, false);
-            Input.SetKey(KeyCode.Escape, false);
-            Input.EndFrame();
+            Input.Clear();
             Time.time = 0;
             Time.frameCount = 0;
             Application.targetFrameRate = -1;
