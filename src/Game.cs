@@ -972,6 +972,9 @@ public class Game : MonoBehaviour {
                         break;
                     }
                 case ST_AFTER_COLLIDE: {
+                        if (_curState == ST_AFTER_COLLIDE) {
+                            break;
+                        }
                         Facade.Instance.SendNotification(1, Global.AU_GAME.collision);
                         speed_after_collide = 20;
                         scene.RemoveItemCollider();

@@ -313,6 +313,11 @@ public class GameTests : IDisposable {
         Assert.False(ui.dieEffect.activeSelf);
         RunUntil(Game.ST_RUN, 60);
         Assert.All(Car.activeCars, c => Assert.True(c.transform.position.z > z + 100));
+        MyCar.position = new Vector3(-8.5f, MyCar.position.y, MyCar.position.z);
+        PlaceCar(-8.5f, 0);
+        Frames(1);
+        Assert.Equal(2, Logged("notification 1 collision"));
+        Assert.Equal(1, ui.life);
     }
 
     [Fact]
