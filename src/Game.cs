@@ -519,7 +519,7 @@ public class Game : MonoBehaviour {
                         }
                     case Item.SHINE: {
                             last_magnetic_time = Time.time;
-                            ui.ShowManget();
+                            ui.ShowMagnet();
                             Go.killAllTweensWithTarget(toolEffect);
                             toolEffect.time = 0;
                             toolEffect.Play();

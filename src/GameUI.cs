@@ -69,7 +69,7 @@ public class GameUI : MonoBehaviour {
         });
     }
 
-    public void ShowManget() {
+    public void ShowMagnet() {
         magnetIcon.SetActive(true);
         Global.isShowMagnet = true;
     }
