@@ -25,7 +25,7 @@ public static class ExampleScene {
             scene.roads[i] = Child(null, "Road" + i, true).transform;
             AddBox(scene.roads[i].gameObject, new Vector3(0, -0.5f, 0), new Vector3(16, 1, scene.roadLength));
         }
-        string[] itemNames = { "Gold", "Magnet", "Watch", "Life", "Block" };
+        string[] itemNames = { "Gold", "Magnet", "God", "Life", "Block" };
         scene.itemPrefabs = new Item[itemNames.Length];
         for (int type = 0; type < itemNames.Length; type++) {
             GameObject prefab = Child(assets, itemNames[type], true);

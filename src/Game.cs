@@ -517,7 +517,7 @@ public class Game : MonoBehaviour {
                             });
                             break;
                         }
-                    case Item.SHINE: {
+                    case Item.MAGNET: {
                             last_magnetic_time = Time.time;
                             ui.ShowMagnet();
                             Go.killAllTweensWithTarget(toolEffect);
@@ -531,7 +531,7 @@ public class Game : MonoBehaviour {
                             });
                             break;
                         }
-                    case Item.WATCH: {
+                    case Item.GOD: {
                             last_god_time = Time.time;
                             SetCarHiding();
                             ui.ShowGod();
@@ -546,7 +546,7 @@ public class Game : MonoBehaviour {
                             });
                             break;
                         }
-                    case Item.UNGLASS: {
+                    case Item.LIFE: {
                             carLife++;
                             break;
                         }

@@ -43,7 +43,7 @@ public class GameScene : MonoBehaviour {
         for (; nextItemZ < carZ + ITEM_FAR; nextItemZ += ITEM_SLOT) {
             if (Random.Range(0f, 1f) < Global.GENERATE_ITEM_RATE) {
                 // 金币最多
-                int type = Random.Range(0, 10) < 6 ? Item.GOLD : Random.Range(Item.SHINE, Item.KILL + 1);
+                int type = Random.Range(0, 10) < 6 ? Item.GOLD : Random.Range(Item.MAGNET, Item.KILL + 1);
                 Item item = Instantiate(System.Array.Find(itemPrefabs, prefab => prefab.Type == type));
                 item.transform.position = new Vector3(LANES[Random.Range(0, LANES.Length)], 0.5f, nextItemZ);
                 list_items.Add(item);

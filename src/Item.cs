@@ -2,9 +2,9 @@ using UnityEngine;
 
 public class Item : MonoBehaviour {
     public const int GOLD = 0;	// 金币
-    public const int SHINE = 1;	// 磁铁
-    public const int WATCH = 2;	// 金钟
-    public const int UNGLASS = 3;	// 加命
+    public const int MAGNET = 1;	// 磁铁
+    public const int GOD = 2;	// 金钟
+    public const int LIFE = 3;	// 加命
     public const int KILL = 4;	// 路障
 
     public int Type;

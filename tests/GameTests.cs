@@ -195,7 +195,7 @@ public class GameTests : IDisposable {
     [Fact]
     public void MagnetPullsNearCoinsForThirteenSeconds() {
         Race();
-        PlaceItem(Item.SHINE, 0, 0);
+        PlaceItem(Item.MAGNET, 0, 0);
         Frames(1);
         Assert.True(Global.isShowMagnet && ui.magnetIcon.activeSelf);
         Item near = PlaceItem(Item.GOLD, 6, 25);
@@ -215,7 +215,7 @@ public class GameTests : IDisposable {
     [Fact]
     public void GodGhostsTheCarThroughCrashesForTenSeconds() {
         Race();
-        PlaceItem(Item.WATCH, 0, 0);
+        PlaceItem(Item.GOD, 0, 0);
         Frames(1);
         Material body = MyCar.Find("Meshes").GetComponent<Renderer>().material;
         Assert.Equal("iPhone/AlphaBlend_Color", body.shader.name);
@@ -235,11 +235,11 @@ public class GameTests : IDisposable {
     [Fact]
     public void ExtraLifeStopsAtTheCarsLives() {
         Race();
-        PlaceItem(Item.UNGLASS, 0, 0);
+        PlaceItem(Item.LIFE, 0, 0);
         Frames(1);
         Assert.Equal(3, ui.life);
         game.carLife = 1;
-        Item life = PlaceItem(Item.UNGLASS, 0, 0);
+        Item life = PlaceItem(Item.LIFE, 0, 0);
         Frames(1);
         Assert.Equal(2, ui.life);
         Assert.True(life == null);
