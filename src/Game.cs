@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections.Generic;
-using System;
 using Object = UnityEngine.Object;
 using IceEngine.Patterns;
 
@@ -164,11 +163,11 @@ public class Game : MonoBehaviour {
             case ST_MAGNETIC:
             case ST_GOD: {
                     if (Global.isShowMagnet && (Time.time - last_magnetic_time) > 13) {
-                        last_magnetic_time = Single.MaxValue;
+                        last_magnetic_time = float.MaxValue;
                         ui.HideMagnet();
                     }
                     if (Global.isShowGod && (Time.time - last_god_time) > 7) {
-                        last_god_time = Single.MaxValue;
+                        last_god_time = float.MaxValue;
                         ui.HideGod(3, SetCarUnHiding);
                     }
                     UpdateCar();
@@ -265,8 +264,7 @@ public class Game : MonoBehaviour {
         if (Global.m_gamePause) {
             return;
         }
-        float x = 0;
-        x = Input.acceleration.x * Time.deltaTime * 60;
+        float x = Input.acceleration.x * Time.deltaTime * 60;
         //Android 模拟器 左右加速度
         if (Input.GetKey(KeyCode.A)) {
             x = -0.2f;
@@ -357,10 +355,10 @@ public class Game : MonoBehaviour {
         }
         //氮气条的增长
         if (_curSpeedState == SPEED_STATE.SPEED_UP) {
-            curNitro = curNitro + (-7f) * Time.deltaTime;
+            curNitro -= 7f * Time.deltaTime;
         } else {
-            curNitro = curNitro + (3f) * Time.deltaTime;
-            GameUI.Instance.updateNitroBarState(curNitro > 10f ? true : false);
+            curNitro += 3f * Time.deltaTime;
+            GameUI.Instance.updateNitroBarState(curNitro > 10f);
         }
         if (curNitro > 100f) {
             curNitro = 100;
@@ -551,7 +549,7 @@ public class Game : MonoBehaviour {
                             break;
                         }
                     case Item.KILL: {
-                            if (!(Global.isShowGod)) {
+                            if (!Global.isShowGod) {
                                 state = ST_AFTER_COLLIDE;
                             }
                             break;
@@ -573,10 +571,8 @@ public class Game : MonoBehaviour {
     }
 
     public void SetCarHiding() {
-        string name = null;
         for (int i = mycarAllMaterials.Count - 1; i >= 0; i--) {
             if (mycarAllMaterials[i] != null) {
-                name = mycarAllMaterials[i].shader.name;
                 mycarAllMaterials[i].shader = alphaColor_shader;
                 mycarAllMaterials[i].SetColor("_TintColor", new Color(1, 1, 1, 0.2f));
             }
@@ -604,7 +600,7 @@ public class Game : MonoBehaviour {
     }
 
     void CheckMyCarOvertake() {
-        Transform overtakeCarTrans = Car.IsOvertake(mycar.transform); ;
+        Transform overtakeCarTrans = Car.IsOvertake(mycar.transform);
 
         if (overtakeCarTrans != null) {
             Facade.Instance.SendNotification(1, Global.AU_GAME.passcar);
@@ -660,7 +656,7 @@ public class Game : MonoBehaviour {
         Vector3 point = Vector3.zero;
         Ray ray = Camera.main.ScreenPointToRay(Input.mousePosition);
 
-        RaycastHit hitInfo = new RaycastHit();
+        RaycastHit hitInfo;
         if (Physics.Raycast(ray, out hitInfo, 10000)) {
             point = hitInfo.point;
         }
@@ -696,8 +692,7 @@ public class Game : MonoBehaviour {
             if (_moveSpeed.z == value.z) {
                 return;
             }
-            float maxSeepd = maxSpeed;
-            value.z = (value.z > maxSeepd) ? maxSeepd : ((value.z < 0) ? 0 : value.z);
+            value.z = (value.z > maxSpeed) ? maxSpeed : ((value.z < 0) ? 0 : value.z);
             _moveSpeed = value;
             float speed = _moveSpeed.z;
             _instance.ui.speed = speed;
@@ -726,7 +721,6 @@ public class Game : MonoBehaviour {
         _instance.ui.gold += 5;
         LocalDB.gold = LocalDB.gold + 5;
         item.transform.parent = Camera.main.transform;
-        var pos = item.transform.localPosition;
         item.Dispose();
         _instance.scene.list_items.Remove(item);
     }
@@ -818,8 +812,7 @@ public class Game : MonoBehaviour {
         }
         Renderer render = obj.GetComponent<Renderer>();
         if (render != null) {
-            Material material = null;
-            material = render.material;
+            Material material = render.material;
             mycarAllMaterials.Add(material);
             mycarOriginShaders.Add(material.shader);
         }
